@@ -179,8 +179,12 @@ namespace FileManager
                     {
                         // Cancellation is only a flag that the executor notices at its next check;
                         // the entry itself is removed at once.
+                        // A task that the worker has not started yet has no executor to cancel.
                         ti.TaskStatusMode = FileUploadTask.TaskStatus.UploadCancel;
-                        ti.Executor.IsCancel = true;
+                        if (ti.Executor != null)
+                        {
+                            ti.Executor.IsCancel = true;
+                        }
                     }
                     // True when the task was present and removed; false for an unknown id.
                     return mFileUploadTaskDict.Remove(taskId);
