@@ -251,6 +251,13 @@ namespace FileManager
 
                         req.Abort();
                         req = null;
+
+                        // A request stream cut short by a cancel may close without an error; the
+                        // cancel is then reported here, as that error would have reported it.
+                        if (IsCancel && curFile.FileStatusMode == FileStatus.Uploading)
+                        {
+                            throw new OperationCanceledException();
+                        }
                     }
                     else
                     {
