@@ -4,10 +4,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using FileManager;
 using TaskManagerUtils;
+using Tools;
 
 string folder = Path.GetFullPath(args[0]);
 string phone = "http://127.0.0.1:" + args[1] + "/file/example";
@@ -46,5 +46,5 @@ download.AddTask(new NewTask(phone + "/" + Uri.EscapeDataString(name), saveFolde
 });
 downloaded.Wait();
 
-string md5 = Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(file)));
+string md5 = MD5Helper.GetMd5OfFile(file);
 Console.WriteLine("FileIsExists(" + Path.Combine(saveFolder, name) + ", md5 " + md5 + "): " + FileDownload.FileIsExists(saveFolder, name, md5));
