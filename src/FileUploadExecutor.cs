@@ -50,6 +50,9 @@ namespace FileManager
             // Counts files that succeeded or were skipped; the end check compares it with
             // Files.Count.
             int uploadedFileCount = 0;
+
+            // Task-wide index of the current file, also read by the error report below.
+            int uploadedFormFileCount = 0;
             try
             {
                 string error = null;
@@ -65,7 +68,7 @@ namespace FileManager
                 // incremented at the top of each pass. Example: TotalFileCount 10 with 4 pending
                 // files gives 5, so the first pending file is numbered 6, the zero-based slot
                 // after the 6 already handled.
-                int uploadedFormFileCount = formFiles.TotalFileCount - formFiles.Files.Count - 1;
+                uploadedFormFileCount = formFiles.TotalFileCount - formFiles.Files.Count - 1;
                 foreach (var item in formFiles.Files)
                 {
                     uploadedFormFileCount++;
@@ -74,6 +77,9 @@ namespace FileManager
                         break;
 
                     curFile = item;
+                    // Until this file's args exist, an error is not reported against the previous
+                    // file's.
+                    uploadArgs = null;
 
                     long startUploadPostion = 0;
 
@@ -174,19 +180,21 @@ namespace FileManager
 
                         req.ServicePoint.Expect100Continue = true;
 
-                        using (FileStream fs = File.Open(curFile.File.FullName, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read))
+                        using (FileStream fs = File.Open(curFile.File.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             if (fs.CanSeek)
                             {
+                                // Declares only the bytes left after the resume offset, 0 for an
+                                // empty file.
+                                req.ContentLength = fs.Length - curFile.Position;
                                 //empth file no seek
                                 if (fs.Length != 0)
                                 {
-                                    // For a non-empty file, seeks to the resume offset, declares
-                                    // only the remaining bytes and sends that offset as a Range.
-                                    // Example: a 1000-byte file at offset 400 gives ContentLength
-                                    // 600 and Range bytes=400-. An empty file skips all three.
+                                    // For a non-empty file, seeks to the resume offset and sends
+                                    // that offset as a Range. Example: a 1000-byte file at offset
+                                    // 400 gives ContentLength 600 and Range bytes=400-. An empty
+                                    // file skips both.
                                     fs.Seek(curFile.Position, SeekOrigin.Begin);
-                                    req.ContentLength = fs.Length - curFile.Position;
                                     setRange(req, curFile.Position);
                                 }
                             }
@@ -270,6 +278,14 @@ namespace FileManager
             }
             catch (Exception ex)
             {
+                // An error before the current file's args exist, such as reading the length of a
+                // deleted file, is reported with args that name the file and no size.
+                if (uploadArgs == null)
+                {
+                    uploadArgs = new FileUploadArgs(formFiles.TaskId, uploadedFormFileCount, curFile != null ? curFile.SavedFileName : null, 0,
+                        formFiles.TotalFileSize, formFiles.TotalFileCount);
+                }
+
                 // Marks the current file UploadCancel and raises the cancel event with a fixed
                 // message.
                 if (IsCancel)
@@ -381,7 +397,8 @@ namespace FileManager
         // 获取指定目录下手机上的文件列表
         private List<MobileFile> getFilesListFromMobile(Uri destDirUri, out string error)
         {
-            List<MobileFile> mobileFileList = null;
+            // Stays empty when the body is empty or its "files" value is null.
+            List<MobileFile> mobileFileList = new List<MobileFile>();
 
             HttpWebRequest request = null;
             error = null;
@@ -408,7 +425,7 @@ namespace FileManager
                         {
                             fileListStr = sr.ReadToEnd();
                             var mobileFileJson = JsonConvert.DeserializeObject<MobileFileJson>(fileListStr);
-                            if (mobileFileJson != null)
+                            if (mobileFileJson != null && mobileFileJson.FileList != null)
                             {
                                 mobileFileList = mobileFileJson.FileList;
                             }

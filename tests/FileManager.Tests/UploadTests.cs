@@ -3,7 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using Status = FileManager.FileUploadTask.TaskStatus;
 
@@ -218,6 +221,59 @@ namespace FileManager.Tests
             Assert.Equal(new[] { "a.txt" }, PhoneFiles());
         }
 
+        [Fact]
+        public void ReportsAnErrorAgainstTheFileThatRaisedIt()
+        {
+            string present = Phone.MakeFile(mPhone.Pc, "a.txt", 10);
+            string missing = Path.Combine(mPhone.Pc, "b.txt");
+
+            Assert.Equal(new[] { "Failed b.txt" }, Act(missing));
+            Assert.Equal(new[] { "Succeeded a.txt", "Failed b.txt" }, Act(present, missing));
+        }
+
+        [Fact]
+        public void FailsAFileDeletedFromThePcBeforeItsTurn()
+        {
+            Phone.MakeFile(Path.Combine(mPhone.Root, "docs"), "x.txt", 10);
+            Phone.MakeFile(mPhone.Pc, "x.txt", 20);
+            string gone = Phone.MakeFile(mPhone.Pc, "y.txt", 30);
+            var task = new FolderTask("t", mPhone.Dir("docs"), mPhone.Pc);
+            var seen = Watch(task);
+            mManager.Add(task);
+            Until(seen, Status.FileConflict);
+
+            File.Delete(gone);
+            mManager.SolveFileConflict("t", FileConflictOperate.Overlay, false);
+            Until(seen, Status.Failed);
+            Assert.Equal(new[] { "x.txt" }, PhoneFiles());
+            Assert.False(File.Exists(gone));
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("{\"files\":null}")]
+        public void SendsEveryFileAsNewWhenTheListingHoldsNoFiles(string listing)
+        {
+            mPhone.Server.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + mPhone.Port + "/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                for (int request = 0; request < 2; request++)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    context.Request.InputStream.CopyTo(Stream.Null);
+                    byte[] body = Encoding.UTF8.GetBytes(context.Request.HttpMethod == "GET" ? listing : "");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+
+            Assert.Equal(new[] { "Succeeded a.txt" }, Act(Phone.MakeFile(mPhone.Pc, "a.txt", 10)));
+            listener.Close();
+        }
+
         private string OnPhone(string name)
         {
             return Path.Combine(mPhone.Root, "docs", name);
@@ -227,6 +283,19 @@ namespace FileManager.Tests
         {
             string docs = Path.Combine(mPhone.Root, "docs");
             return Directory.Exists(docs) ? Directory.GetFiles(docs).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray() : new string[0];
+        }
+
+        /// <summary>Runs an executor alone over the given PC files and names each file's outcome.</summary>
+        private List<string> Act(params string[] paths)
+        {
+            var files = new FormFiles("t") { TotalFileCount = paths.Length, TotalFileSize = paths.Where(File.Exists).Sum(p => new FileInfo(p).Length) };
+            files.Files.AddRange(paths.Select(p => new FormFile("/" + Path.GetFileName(p), new FileInfo(p))));
+            var executor = new FileUploadExecutor();
+            var seen = new List<string>();
+            executor.FileUploadSucceeded += (s, e) => seen.Add("Succeeded " + e.CurrentFileName);
+            executor.FileUploadFailed += (s, e) => seen.Add("Failed " + e.CurrentFileName);
+            executor.Action(mPhone.Dir("docs"), files);
+            return seen;
         }
 
         private static BlockingCollection<Status> Watch(FileUploadTask task, Action<Status> onEach = null)
