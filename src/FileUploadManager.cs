@@ -54,9 +54,12 @@ namespace FileManager
             // First tick fires immediately, then every 500 ms.
             mProgressTimer.Change(0, 500);
 
+            // A worker left by a Stop just before this Start sees a newer id and exits, so only
+            // one worker runs.
+            int workerId = ++mWorkerId;
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                while (mIsWorking)
+                while (mIsWorking && workerId == mWorkerId)
                 {
                     FileUploadTask task = null;
                     lock (mLock)
@@ -281,6 +284,7 @@ namespace FileManager
         #region member variables
         protected System.Threading.Timer mProgressTimer = null;
         private volatile bool mIsWorking = false;
+        private volatile int mWorkerId = 0;
         #endregion
     }
 }

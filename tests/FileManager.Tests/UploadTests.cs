@@ -274,6 +274,37 @@ namespace FileManager.Tests
             listener.Close();
         }
 
+        [Fact]
+        public void StopAndStartAtOnceLeaveOneWorker()
+        {
+            mManager.Stop();
+            mManager.Start();
+            var order = new BlockingCollection<string>();
+            var first = new FileTask("first", mPhone.Dir("docs"), Phone.MakeFile(mPhone.Pc, "a.txt", 10));
+            var second = new FileTask("second", mPhone.Dir("docs"), Phone.MakeFile(mPhone.Pc, "b.txt", 10));
+            first.CallBack = (status, e) =>
+            {
+                // Holds the worker, so that a second worker would take the second task meanwhile.
+                if (status == Status.Uploading)
+                {
+                    Thread.Sleep(2500);
+                }
+                order.Add("first " + status);
+            };
+            second.CallBack = (status, e) => order.Add("second " + status);
+            mManager.Add(first);
+            mManager.Add(second);
+
+            var got = new List<string>();
+            string item;
+            while (!got.Contains("second UploadFinished") && order.TryTake(out item, 20000))
+            {
+                got.Add(item);
+            }
+            // One worker finishes the first task before it takes the second.
+            Assert.Equal("first UploadFinished", got.TakeWhile(s => s.StartsWith("first")).LastOrDefault());
+        }
+
         private string OnPhone(string name)
         {
             return Path.Combine(mPhone.Root, "docs", name);
