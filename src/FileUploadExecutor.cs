@@ -52,7 +52,7 @@ namespace FileManager
             int uploadedFileCount = 0;
 
             // Task-wide index of the current file, also read by the error report below.
-            int uploadedFormFileCount = 0;
+            int currentFileIndex = 0;
             try
             {
                 string error = null;
@@ -68,10 +68,10 @@ namespace FileManager
                 // incremented at the top of each pass. Example: TotalFileCount 10 with 4 pending
                 // files gives 5, so the first pending file is numbered 6, the zero-based slot
                 // after the 6 already handled.
-                uploadedFormFileCount = formFiles.TotalFileCount - formFiles.Files.Count - 1;
+                currentFileIndex = formFiles.TotalFileCount - formFiles.Files.Count - 1;
                 foreach (var item in formFiles.Files)
                 {
-                    uploadedFormFileCount++;
+                    currentFileIndex++;
 
                     if (IsCancel)
                         break;
@@ -85,14 +85,14 @@ namespace FileManager
 
                     // Matches case-insensitively, under the current culture, against the local
                     // file name rather than SavedFileName.
-                    var tmp = mobileFileList.Find(tmpFile => tmpFile.FileName != null && tmpFile.FileName.Equals(item.File.Name, StringComparison.CurrentCultureIgnoreCase));
-                    if (tmp != null)
+                    var sameNameMobileFile = mobileFileList.Find(mobileFile => mobileFile.FileName != null && mobileFile.FileName.Equals(item.File.Name, StringComparison.CurrentCultureIgnoreCase));
+                    if (sameNameMobileFile != null)
                     {
                         // A retried file continues from the size already on the phone. Example: if
                         // 400 of 1000 bytes arrived, sending resumes at offset 400.
                         if (curFile.FileStatusMode == FileStatus.Retry)
                         {
-                            startUploadPostion = tmp.FileSize;
+                            startUploadPostion = sameNameMobileFile.FileSize;
                             curFile.FileStatusMode = FileStatus.Uploading;
                         }
                         else if (curFile.FileConflictOperateMode == FileConflictOperate.Ask)
@@ -117,10 +117,10 @@ namespace FileManager
                             for (int index = 1; index <= mobileFileList.Count + formFiles.Files.Count; index++)
                             {
                                 newFileName = fileNameWithoutExt + "(" + index + ")" + fileExt;
-                                var idx = mobileFileList.FindIndex(tmpFile => tmpFile.FileName != null && tmpFile.FileName.Equals(newFileName, StringComparison.CurrentCultureIgnoreCase));
+                                var idx = mobileFileList.FindIndex(mobileFile => mobileFile.FileName != null && mobileFile.FileName.Equals(newFileName, StringComparison.CurrentCultureIgnoreCase));
                                 if (idx == -1)
                                 {
-                                    var idxOfFormFiles = formFiles.Files.FindIndex(tmpFormFile => tmpFormFile.File.Name.Equals(newFileName, StringComparison.CurrentCultureIgnoreCase));
+                                    var idxOfFormFiles = formFiles.Files.FindIndex(formFile => formFile.File.Name.Equals(newFileName, StringComparison.CurrentCultureIgnoreCase));
                                     if (idxOfFormFiles == -1)
                                     {
                                         break;
@@ -158,7 +158,7 @@ namespace FileManager
 
                     // One args object per file, mutated and reused for every event about that
                     // file.
-                    uploadArgs = new FileUploadArgs(formFiles.TaskId, uploadedFormFileCount, curFile.SavedFileName, curFile.File.Length,
+                    uploadArgs = new FileUploadArgs(formFiles.TaskId, currentFileIndex, curFile.SavedFileName, curFile.File.Length,
                         formFiles.TotalFileSize, formFiles.TotalFileCount);
 
                     if (curFile.FileStatusMode != FileStatus.FileConflict)
@@ -242,7 +242,7 @@ namespace FileManager
                                     curFile.FileStatusMode = FileStatus.Succeeded;
                                     // Forces the overall bar to 100 only on the task's last file,
                                     // where integer truncation could leave it short.
-                                    if (uploadedFormFileCount + 1 == formFiles.TotalFileCount)
+                                    if (currentFileIndex + 1 == formFiles.TotalFileCount)
                                     {
                                         uploadArgs.TotalFileProgres = 100;
                                     }
@@ -282,7 +282,7 @@ namespace FileManager
                 // deleted file, is reported with args that name the file and no size.
                 if (uploadArgs == null)
                 {
-                    uploadArgs = new FileUploadArgs(formFiles.TaskId, uploadedFormFileCount, curFile != null ? curFile.SavedFileName : null, 0,
+                    uploadArgs = new FileUploadArgs(formFiles.TaskId, currentFileIndex, curFile != null ? curFile.SavedFileName : null, 0,
                         formFiles.TotalFileSize, formFiles.TotalFileCount);
                 }
 
