@@ -163,7 +163,6 @@ namespace FileManager
 
                     if (curFile.FileStatusMode != FileStatus.FileConflict)
                     {
-                        Uri uploadUri = new Uri(baseUri, curFile.Key);
                         // Builds the URL from the escaped SavedFileName, so a renamed file lands
                         // under its new name.
                         var url = baseUri.AbsoluteUri + "/" + Uri.EscapeDataString(curFile.SavedFileName);
@@ -171,10 +170,10 @@ namespace FileManager
                         req.ContentType = formFiles.ContentType;
                         req.Method = "POST";
                         req.KeepAlive = false;
-                        // An infinite timeout (-1) and no write buffering let large files stream
+                        // An infinite timeout and no write buffering let large files stream
                         // straight out instead of being held in memory. Without buffering,
                         // ContentLength must be set before the request stream is opened.
-                        req.Timeout = -1;
+                        req.Timeout = System.Threading.Timeout.Infinite;
                         req.AllowWriteStreamBuffering = false;
                         req.Credentials = CredentialCache.DefaultCredentials;
 
