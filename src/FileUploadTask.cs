@@ -44,7 +44,7 @@ namespace FileManager
         public abstract void Execute();
 
         /// <summary>
-        /// In both subclasses shown, Retry, Resume and SolveFileConflict return without action
+        /// In both subclasses, Retry, Resume and SolveFileConflict return without action
         /// while FormFiles is null, so Execute has to run first.
         /// </summary>
         public abstract void Retry();
